@@ -6,6 +6,17 @@ using System.Reflection;
 namespace dev.evdefen.ModpackFixes.Fixes
 {
     /// <summary>
+    /// Tells the fix modules which plugins are loaded and finds their types by name, so no module
+    /// takes a compile-time reference to the mod it targets.
+    /// </summary>
+    internal interface IPluginDetector
+    {
+        bool IsPluginLoaded(string pluginGuid);
+
+        Type? FindType(string fullTypeName, string? preferredAssemblyName = null);
+    }
+
+    /// <summary>
     /// Production implementation that delegates to BepInEx Chainloader.
     /// </summary>
     internal sealed class ChainloaderPluginDetector : IPluginDetector

@@ -477,13 +477,12 @@ internal sealed class LateJoinFix : IFixModule
     {
         StartOfRound sor = StartOfRound.Instance;
         var players = sor != null ? sor.allPlayerScripts : null;
-        // Without StartOfRound or a player array the lobby is treated as not joinable. Steam
-        // activity is always passed as true here.
+        // Without StartOfRound or a player array the lobby is treated as not joinable.
         bool shouldBeJoinable =
             sor != null &&
             players != null &&
             LateJoinCore.ShouldLobbyBeJoinable(
-                isSteamActive: true,
+                hasStartOfRound: true,
                 sor.inShipPhase,
                 _allowJoiningWhileLanded(),
                 sor.shipHasLanded,
@@ -509,21 +508,21 @@ internal sealed class LateJoinFix : IFixModule
 
         // The local client ID stands in for the host, since this approval only runs on the server.
         var decision = LateJoinCore.EvaluateConnectionApproval(
-            clientNetworkId: request.ClientNetworkId,
-            reservedHostClientId: NetworkManager.Singleton.LocalClientId,
-            vanillaApproved: response.Approved,
-            vanillaReason: response.Reason,
+            requestClientId: request.ClientNetworkId,
+            localClientId: NetworkManager.Singleton.LocalClientId,
+            currentlyApproved: response.Approved,
+            currentReason: response.Reason,
             hasStartOfRound: hasSOR,
             inShipPhase: hasSOR && sor.inShipPhase,
             allowJoiningWhileLanded: _allowJoiningWhileLanded(),
             shipHasLanded: hasSOR && sor.shipHasLanded,
             shipIsLeaving: hasSOR && sor.shipIsLeaving,
             connectedPlayersAmount: hasSOR ? sor.connectedPlayersAmount : 0,
-            allPlayerScriptsLength: hasSOR ? players.Length : 0,
-            requestPayload: request.Payload,
-            gameVersionNum: __instance.gameVersionNum,
+            maxPlayerSlots: hasSOR ? players.Length : 0,
+            payload: request.Payload,
+            hostGameVersionNum: __instance.gameVersionNum,
             disableSteam: __instance.disableSteam,
-            kickedClientIds: hasSOR ? sor.KickedClientIds : null);
+            kickedSteamIds: hasSOR ? sor.KickedClientIds : null);
 
         // The response is only replaced when the core asks for an override; otherwise the vanilla
         // decision stands. Pending=false completes the approval now instead of deferring it.

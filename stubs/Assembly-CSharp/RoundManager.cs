@@ -1,0 +1,114 @@
+// Stand-in for the game's Assembly-CSharp: RoundManager, TimeOfDay and the level data they use.
+// Only the members the plugin uses; patched methods are NoInlining so a patch is never bypassed.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Unity.Netcode;
+using UnityEngine;
+
+public class RoundManager : NetworkBehaviour
+{
+    public static RoundManager Instance { get; private set; }
+
+    public SelectableLevel currentLevel;
+    public Component dungeonGenerator;
+    public bool dungeonCompletedGenerating;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GenerateNewLevelClientRpc(int randomSeed, int levelID, int moldIterations = 0, int moldStartPosition = 0, int[] syncDestroyedMold = null)
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetToCurrentLevelWeather()
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BeginEnemySpawning()
+    {
+    }
+
+    public void SwitchPower(bool on)
+    {
+    }
+}
+
+public class TimeOfDay : NetworkBehaviour
+{
+    public static TimeOfDay Instance { get; private set; }
+
+    public float currentDayTime;
+    public float globalTime;
+    public bool currentDayTimeStarted;
+    public bool movingGlobalTimeForward;
+    public WeatherEffect[] effects;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start()
+    {
+    }
+}
+
+public class WeatherEffect
+{
+    public bool effectEnabled;
+    public GameObject effectPermanentObject;
+}
+
+public enum LevelWeatherType
+{
+    None = -1
+}
+
+public class SelectableLevel : ScriptableObject
+{
+    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
+    public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
+    public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
+    public LevelWeatherType currentWeather = LevelWeatherType.None;
+    public bool planetHasTime = true;
+    public bool spawnEnemiesAndScrap = true;
+    public int moldSpreadIterations;
+    public int moldStartPosition;
+}
+
+public class SpawnableEnemyWithRarity
+{
+    public EnemyType enemyType;
+}
+
+public class EnemyType : ScriptableObject
+{
+    public string enemyName;
+    public GameObject enemyPrefab;
+    public int numberSpawned;
+}
+
+public class EnemyAI : NetworkBehaviour
+{
+    public EnemyType enemyType;
+    public UnityEngine.AI.NavMeshAgent agent;
+    public bool isEnemyDead;
+    public int currentBehaviourStateIndex;
+    public bool moveTowardsDestination = true;
+
+    public void SwitchToBehaviourClientRpc(int stateIndex)
+    {
+        currentBehaviourStateIndex = stateIndex;
+    }
+}

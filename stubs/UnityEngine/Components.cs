@@ -1,0 +1,33 @@
+// Stand-in for the Unity engine's Collider, Animator and Light (UnityEngine.PhysicsModule,
+// AnimationModule, CoreModule): plain components holding the values the game reads.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Collider : Component
+    {
+        /// <summary>World-space bounds; a scene sets them directly.</summary>
+        public Bounds bounds { get; set; }
+    }
+
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
+
+        public void SetBool(string name, bool value) => _bools[name] = value;
+
+        public bool GetBool(string name) => _bools.TryGetValue(name, out bool value) && value;
+    }
+
+    public class Light : Behaviour
+    {
+    }
+}
+
+namespace Unity.Collections
+{
+    public enum Allocator
+    {
+        Temp = 2
+    }
+}
