@@ -1,6 +1,5 @@
-// Stand-in for the game's Assembly-CSharp: RoundManager, TimeOfDay and the level data they use.
+// Stand-in for the game's Assembly-CSharp: RoundManager and TimeOfDay.
 // Only the members the plugin uses; patched methods are NoInlining so a patch is never bypassed.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
@@ -73,42 +72,4 @@ public class WeatherEffect
 public enum LevelWeatherType
 {
     None = -1
-}
-
-public class SelectableLevel : ScriptableObject
-{
-    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
-    public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
-    public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
-    public LevelWeatherType currentWeather = LevelWeatherType.None;
-    public bool planetHasTime = true;
-    public bool spawnEnemiesAndScrap = true;
-    public int moldSpreadIterations;
-    public int moldStartPosition;
-}
-
-public class SpawnableEnemyWithRarity
-{
-    public EnemyType enemyType;
-}
-
-public class EnemyType : ScriptableObject
-{
-    public string enemyName;
-    public GameObject enemyPrefab;
-    public int numberSpawned;
-}
-
-public class EnemyAI : NetworkBehaviour
-{
-    public EnemyType enemyType;
-    public UnityEngine.AI.NavMeshAgent agent;
-    public bool isEnemyDead;
-    public int currentBehaviourStateIndex;
-    public bool moveTowardsDestination = true;
-
-    public void SwitchToBehaviourClientRpc(int stateIndex)
-    {
-        currentBehaviourStateIndex = stateIndex;
-    }
 }
