@@ -1,6 +1,7 @@
 // Stand-in for the game's Assembly-CSharp: levels, their spawn lists, enemy types and enemy AI.
 // Only the members the plugin uses.
 using System.Collections.Generic;
+using Dawn.Interfaces;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -21,11 +22,14 @@ public class SpawnableEnemyWithRarity
     public EnemyType enemyType;
 }
 
-public class EnemyType : ScriptableObject
+/// <summary>Implements IDawnObject as DawnLib's preloader makes the game's type do.</summary>
+public class EnemyType : ScriptableObject, IDawnObject
 {
     public string enemyName;
     public GameObject enemyPrefab;
     public int numberSpawned;
+
+    public object DawnInfo { get; set; }
 }
 
 public class EnemyAI : NetworkBehaviour

@@ -14,6 +14,8 @@ namespace UnityEngine
         {
             Time.realtimeSinceStartup += deltaTime;
             Time.unscaledTime += deltaTime;
+            // As in Unity, a coroutine started during this frame resumes from the next frame on.
+            Coroutine[] running = Coroutines.ToArray();
             foreach (MonoBehaviour behaviour in Object.Live.OfType<MonoBehaviour>().ToArray())
             {
                 if (behaviour == null || !behaviour.enabled || !behaviour.gameObject.activeInHierarchy) continue;
@@ -24,7 +26,7 @@ namespace UnityEngine
                 }
                 behaviour.InvokeMessage("Update");
             }
-            foreach (Coroutine coroutine in Coroutines.ToArray()) coroutine.Step();
+            foreach (Coroutine coroutine in running) coroutine.Step();
             Coroutines.RemoveAll(c => c.Done);
         }
 
