@@ -1,5 +1,6 @@
 // Stand-in for the game's Assembly-CSharp: RoundManager and TimeOfDay.
 // Only the members the plugin uses; patched methods are NoInlining so a patch is never bypassed.
+using System.Collections;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
@@ -11,6 +12,8 @@ public class RoundManager : NetworkBehaviour
     public SelectableLevel currentLevel;
     public Component dungeonGenerator;
     public bool dungeonCompletedGenerating;
+    /// <summary>The facility power as SwitchPower last set it.</summary>
+    public bool powerOn = true;
 
     private void Awake()
     {
@@ -20,6 +23,19 @@ public class RoundManager : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GenerateNewLevelClientRpc(int randomSeed, int levelID, int moldIterations = 0, int moldStartPosition = 0, int[] syncDestroyedMold = null)
     {
+        if (__rpc_exec_stage != __RpcExecStage.Client) return;
+        StartOfRound.Instance.randomMapSeed = randomSeed;
+        currentLevel = StartOfRound.Instance.levels[levelID];
+        dungeonCompletedGenerating = false;
+        StartCoroutine(GenerateDungeon());
+        SetToCurrentLevelWeather();
+    }
+
+    /// <summary>The dungeon takes one frame to generate.</summary>
+    private IEnumerator GenerateDungeon()
+    {
+        yield return null;
+        dungeonCompletedGenerating = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -39,6 +55,7 @@ public class RoundManager : NetworkBehaviour
 
     public void SwitchPower(bool on)
     {
+        powerOn = on;
     }
 }
 

@@ -2,6 +2,7 @@
 // Only the members the plugin uses; patched methods are NoInlining so a patch is never bypassed.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using System.Text;
 using GameNetcodeStuff;
 using TMPro;
 using Unity.Netcode;
@@ -16,6 +17,11 @@ public class GameNetworkManager : MonoBehaviour
     public bool disableSteam;
     public PlayerControllerB localPlayerController;
 
+    /// <summary>The host's lobby: whether it is still held, whether others may join it, and how often the invite overlay opened.</summary>
+    public bool inLobby = true;
+    public bool lobbyJoinable = true;
+    public int inviteOverlaysOpened;
+
     private void Awake()
     {
         Instance = this;
@@ -24,6 +30,7 @@ public class GameNetworkManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LeaveLobbyAtGameStart()
     {
+        inLobby = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -31,22 +38,37 @@ public class GameNetworkManager : MonoBehaviour
     {
     }
 
+    /// <summary>
+    /// The payload is "version,steamId" in ASCII. Another version is vetoed; a started game vetoes
+    /// every join, over any earlier reason.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ConnectionApproval(NetworkManager.ConnectionApprovalRequest request, NetworkManager.ConnectionApprovalResponse response)
     {
+        response.Approved = Encoding.ASCII.GetString(request.Payload).Split(',')[0] == gameVersionNum.ToString();
+        response.Reason = response.Approved ? string.Empty : "Game version mismatch!";
+        if (!StartOfRound.Instance.inShipPhase)
+        {
+            response.Approved = false;
+            response.Reason = "Game has already started!";
+        }
     }
 
     public void SetLobbyJoinable(bool joinable)
     {
+        lobbyJoinable = joinable;
     }
 
     public void InviteFriendsUI()
     {
+        inviteOverlaysOpened++;
     }
 }
 
 public class QuickMenuManager : MonoBehaviour
 {
+    public CanvasGroup inviteFriendsTextAlpha;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
@@ -60,6 +82,7 @@ public class QuickMenuManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void InviteFriendsButton()
     {
+        GameNetworkManager.Instance.InviteFriendsUI();
     }
 }
 

@@ -70,6 +70,7 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipLeaveAutomatically(bool leavingOnMidnight = false)
     {
+        shipIsLeaving = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -96,6 +97,7 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlayerDC(int playerObjectNumber, ulong clientId)
     {
+        allPlayerScripts[playerObjectNumber].isPlayerControlled = false;
     }
 
     public void SetShipDoorsClosed(bool closed)

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's Collider, Animator and Light (UnityEngine.PhysicsModule,
-// AnimationModule, CoreModule): plain components holding the values the game reads.
+// Stand-in for the Unity engine's Collider, Animator, Light and CanvasGroup (UnityEngine.PhysicsModule,
+// AnimationModule, CoreModule, UIModule): plain components holding the values the game reads.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -21,6 +21,11 @@ namespace UnityEngine
 
     public class Light : Behaviour
     {
+    }
+
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
     }
 }
 
