@@ -31,6 +31,7 @@ namespace GameNetcodeStuff
         public int currentItemSlot;
         public bool inTerminalMenu;
         public InteractTrigger currentTriggerInAnimationWith;
+        public bool inSpecialInteractAnimation;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ConnectClientToPlayerObject()

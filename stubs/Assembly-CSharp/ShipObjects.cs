@@ -73,9 +73,19 @@ public class InteractTrigger : NetworkBehaviour
     public Transform lockedPlayer;
     public PlayerControllerB playerScriptInSpecialAnimation;
 
+    /// <summary>Reads this peer's own controller, so a lock held while it is null throws.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopSpecialAnimation()
     {
+        PlayerControllerB local = GameNetworkManager.Instance.localPlayerController;
+        if (lockedPlayer != null && lockedPlayer == local.thisPlayerBody)
+        {
+            local.inSpecialInteractAnimation = false;
+            local.currentTriggerInAnimationWith = null;
+        }
+        isPlayingSpecialAnimation = false;
+        lockedPlayer = null;
+        playerScriptInSpecialAnimation = null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -87,6 +97,7 @@ public class InteractTrigger : NetworkBehaviour
 public class GrabbableObject : NetworkBehaviour
 {
     public bool isInFactory;
+    public int scrapValue;
 }
 
 public class WalkieTalkie : GrabbableObject

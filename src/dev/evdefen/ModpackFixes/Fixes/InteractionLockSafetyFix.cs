@@ -22,7 +22,7 @@ namespace dev.evdefen.ModpackFixes.Fixes
     internal sealed class InteractionLockSafetyFix : IFixModule
     {
         public const string ModuleConfigKey       = "InteractionLockSafetyFix";
-        public const string LethalCasinoPluginGuid       = "sampleauthor.LethalCasino";
+        public const string LethalCasinoPluginGuid       = "mrgrm7.LethalCasino";
         public const string LethalCasinoPatchTypeName    = "LethalCasino.Patches.PlayerControllerBPatch";
         public const string ShowScrapValueHoverTipMethodName = "ShowScrapValueHoverTip";
 
@@ -136,7 +136,7 @@ namespace dev.evdefen.ModpackFixes.Fixes
                     // A missing casino method is only logged. The two base patches stay applied
                     // and the module still reports success.
                     logger?.LogWarning(
-                        "[InteractionLockSafetyFix] 'sampleauthor.LethalCasino' is loaded, but " +
+                        "[InteractionLockSafetyFix] 'mrgrm7.LethalCasino' is loaded, but " +
                         $"'{LethalCasinoPatchTypeName}.{ShowScrapValueHoverTipMethodName}' was not found.");
                 }
             }
