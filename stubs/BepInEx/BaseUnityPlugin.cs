@@ -60,8 +60,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths

@@ -14,7 +14,7 @@ namespace BepInEx.Bootstrap
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; private set; }
 
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject _managerObject;
 
         public static void Start(string pluginPath, string configPath)
         {
@@ -22,7 +22,7 @@ namespace BepInEx.Bootstrap
             Paths.ConfigPath = configPath;
             Directory.CreateDirectory(configPath);
             PluginInfos = new Dictionary<string, PluginInfo>();
-            ManagerObject = new GameObject("BepInEx_Manager");
+            _managerObject = new GameObject("BepInEx_Manager");
 
             var plugins = new Dictionary<string, Type>();
             foreach (string file in Directory.GetFiles(pluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
@@ -46,9 +46,8 @@ namespace BepInEx.Bootstrap
                 Load(dependency.DependencyGUID, plugins, loaded);
             }
 
-            var info = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() };
-            PluginInfos[guid] = info;
-            info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
+            PluginInfos[guid] = new PluginInfo();
+            _managerObject.AddComponent(type);
         }
 
         /// <summary>An assembly already in this process (a host that references it) is used as it is.</summary>

@@ -94,12 +94,12 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
+        private readonly string _sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Log("Info", data);
 
@@ -107,6 +107,6 @@ namespace BepInEx.Logging
 
         public void LogDebug(object data) => Log("Debug", data);
 
-        private void Log(string level, object data) => Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        private void Log(string level, object data) => Console.Out.WriteLine($"[{level,-7}:{_sourceName,10}] {data}");
     }
 }

@@ -48,10 +48,8 @@ namespace Unity.Netcode
         /// <summary>Hands a sent message to this process's peer, which must be its target.</summary>
         public static void Deliver(Message message) => NetworkManager.Singleton.CustomMessagingManager.Receive(message);
 
-        /// <summary>On the host: a client's transport connection is made or dropped.</summary>
+        /// <summary>On the host: a client's transport connection is made.</summary>
         public static void Connect(ulong clientId) => NetworkManager.Singleton.OnClientConnected(clientId);
-
-        public static void Disconnect(ulong clientId) => NetworkManager.Singleton.OnClientDisconnected(clientId);
 
         public sealed class Message
         {

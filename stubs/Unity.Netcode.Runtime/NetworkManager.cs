@@ -21,8 +21,6 @@ namespace Unity.Netcode
 
         public bool IsServer { get; private set; }
 
-        public bool IsListening { get; private set; }
-
         /// <summary>On a client, the id the server gave it; a stand-in scene sets it before StartClient.</summary>
         public ulong LocalClientId { get; set; }
 
@@ -45,21 +43,14 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             IsServer = true;
-            IsListening = true;
             LocalClientId = ServerClientId;
             _connectedClientsIds.Add(ServerClientId);
             return true;
         }
 
-        public bool StartClient()
-        {
-            IsListening = true;
-            return true;
-        }
+        public bool StartClient() => true;
 
         internal void OnClientConnected(ulong clientId) => _connectedClientsIds.Add(clientId);
-
-        internal void OnClientDisconnected(ulong clientId) => _connectedClientsIds.Remove(clientId);
 
         public struct ConnectionApprovalRequest
         {

@@ -35,7 +35,7 @@ namespace Unity.Netcode
         /// </summary>
         internal SceneObject GetMessageSceneObject(ulong targetClientId)
         {
-            var sceneObject = new SceneObject { NetworkObjectId = NetworkObjectId, OwnerClientId = OwnerClientId };
+            var sceneObject = new SceneObject { NetworkObjectId = NetworkObjectId };
             NetworkObject parent = AlwaysReplicateAsRoot || transform.parent is null
                 ? null
                 : transform.parent.GetComponent<NetworkObject>();
@@ -50,7 +50,6 @@ namespace Unity.Netcode
         public struct SceneObject
         {
             public ulong NetworkObjectId;
-            public ulong OwnerClientId;
             public bool HasParent;
             public ulong ParentObjectId;
         }

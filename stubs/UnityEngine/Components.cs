@@ -1,7 +1,5 @@
 // Stand-in for the Unity engine's Collider, Animator, Light and CanvasGroup (UnityEngine.PhysicsModule,
 // AnimationModule, CoreModule, UIModule): plain components holding the values the game reads.
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public class Collider : Component
@@ -12,11 +10,9 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        private readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
-
-        public void SetBool(string name, bool value) => _bools[name] = value;
-
-        public bool GetBool(string name) => _bools.TryGetValue(name, out bool value) && value;
+        public void SetBool(string name, bool value)
+        {
+        }
     }
 
     public class Light : Behaviour

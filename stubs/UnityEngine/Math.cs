@@ -42,9 +42,9 @@ namespace UnityEngine
             extents = size * 0.5f;
         }
 
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
 
-        public Vector3 extents { get; set; }
+        public Vector3 extents { get; }
 
         public Vector3 size => extents * 2f;
 

@@ -61,7 +61,7 @@ namespace ModpackFixes.Tests
         [InlineData("2StoryShip", 20f, null)]
         [InlineData(null, 30f, null)]
         [InlineData("LethalCasino", 20f, " mrgrm7.LethalCasino ")]
-        public void DoAIInterval_BiggerShip_RoutesLeaderToExteriorPerchAndFollowerNearIt(string mod, float shipWidth, string compatGuid)
+        public void DoAIInterval_BiggerShip_RoutesLeaderToExteriorPerchAndFollowerNearIt(string? mod, float shipWidth, string? compatGuid)
         {
             using var host = mod == null ? new StandInHost(null, "Biodiversity") : new StandInHost(null, "Biodiversity", mod);
             if (compatGuid != null) MicBirdHandler.Instance.compatGUIDS = new[] { " ", compatGuid };

@@ -26,7 +26,7 @@ namespace ModpackFixes.Tests
         [Theory]
         [InlineData(null)]
         [InlineData("[Fixes]\nCopyDawnInfoToClonedEnemyTypes = false\n")]
-        public void HandleEnemies_ThrowingAnyway_IsSwallowedWithOneWarning(string config)
+        public void HandleEnemies_ThrowingAnyway_IsSwallowedWithOneWarning(string? config)
         {
             using var host = new StandInHost(config, Mods);
             EnemyType canonical = Canonical("Masked", "MaskedInfo");

@@ -305,7 +305,7 @@ namespace ModpackFixes.Tests
         [InlineData(7UL, null, false, true, true, "")]
         [InlineData(7UL, "50,999", true, true, true, "")]
         [InlineData(7UL, "50,someone", false, true, false, "You cannot rejoin after being kicked.")]
-        public void EvaluateConnectionApproval_OtherBranches(ulong requestId, string payload, bool disableSteam, bool overrides, bool approved, string reason)
+        public void EvaluateConnectionApproval_OtherBranches(ulong requestId, string? payload, bool disableSteam, bool overrides, bool approved, string reason)
         {
             ConnectionApprovalDecision decision = LateJoinCore.EvaluateConnectionApproval(
                 requestId, 0, false, LateJoinCore.GameAlreadyStartedReason, true, false, true, true, false, 1, 4,
