@@ -303,6 +303,7 @@ namespace ModpackFixes.Tests
         [Theory]
         [InlineData(0UL, "50,999", false, false, false, "Game has already started!")]
         [InlineData(7UL, null, false, true, true, "")]
+        [InlineData(7UL, "", false, true, false, "Unknown; please verify your game files.")]
         [InlineData(7UL, "50,999", true, true, true, "")]
         [InlineData(7UL, "50,someone", false, true, false, "You cannot rejoin after being kicked.")]
         public void EvaluateConnectionApproval_OtherBranches(ulong requestId, string? payload, bool disableSteam, bool overrides, bool approved, string reason)

@@ -280,11 +280,11 @@ namespace dev.evdefen.ModpackFixes.Fixes
             }
 
             // Replicate the version + kicked-steam-ID checks, since the return value is overwritten.
-            if (payload != null && payload.Length > 0 && hostGameVersionNum.HasValue)
+            if (payload != null && hostGameVersionNum.HasValue)
             {
-                // These checks run only when a non-empty payload and a host version are both
-                // supplied. Without them, a started-game veto inside the window is approved
-                // directly. The payload is read as ASCII text of comma-separated fields.
+                // These checks run only when a payload and a host version are both supplied.
+                // Without them, a started-game veto inside the window is approved directly; an
+                // empty payload is refused. The payload is read as ASCII text of comma-separated fields.
                 string msg   = Encoding.ASCII.GetString(payload);
                 if (string.IsNullOrEmpty(msg))
                 {
