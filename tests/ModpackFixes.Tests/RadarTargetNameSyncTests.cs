@@ -38,16 +38,26 @@ namespace ModpackFixes.Tests
             using var host = new StandInHost();
             StartOfRound sor = CreateRound();
             PlayerControllerB sender = sor.allPlayerScripts[1];
+            // A controlled slot with no name yet, and a radar booster, both ahead of slot 1's target.
+            PlayerControllerB nameless = StandInHost.Add<PlayerControllerB>("Player3");
+            nameless.isPlayerControlled = true;
+            nameless.playerUsername = string.Empty;
+            sor.allPlayerScripts = sor.allPlayerScripts.Append(nameless).ToArray();
+            sor.mapScreen.radarTargets.Insert(1, new TransformAndName(nameless.transform, "Earlier"));
+            sor.mapScreen.radarTargets.Insert(3, new TransformAndName(new GameObject("Booster").transform, "Booster-1"));
+            ulong[] ids = { 10, 11, 12, 13 };
 
-            sender.SendNewPlayerValuesClientRpc(new ulong[] { 10, 11, 12 });
-            Assert.All(sor.mapScreen.radarTargets, t => Assert.Equal(string.Empty, t.name));
+            sender.SendNewPlayerValuesClientRpc(ids);
+            Assert.Equal(new[] { "", "Earlier", "", "Booster-1", "" }, sor.mapScreen.radarTargets.Select(t => t.name));
 
-            StandInHost.Execute(sender, "Client", () => sender.SendNewPlayerValuesClientRpc(new ulong[] { 10, 11, 12 }));
+            StandInHost.Execute(sender, "Client", () => sender.SendNewPlayerValuesClientRpc(ids));
             for (int slot = 0; slot < 3; slot++)
             {
                 Assert.Equal("Name" + slot, NameOnTargetOf(sor, slot));
                 Assert.Equal("Name" + slot, sor.allPlayerScripts[slot].usernameBillboardText.text);
             }
+            Assert.Equal("Earlier", NameOnTargetOf(sor, 3));
+            Assert.Equal("Booster-1", sor.mapScreen.radarTargets[3].name);
         }
 
         [Fact]

@@ -41,6 +41,8 @@ namespace dev.evdefen.ModpackFixes.Fixes
 
             harmony.Patch(
                 sendNewPlayerValues,
+                prefix: new HarmonyMethod(typeof(RadarTargetNameSyncFix).GetMethod(
+                    nameof(SendNewPlayerValuesClientRpc_Prefix), BindingFlags.NonPublic | BindingFlags.Static)),
                 postfix: new HarmonyMethod(typeof(RadarTargetNameSyncFix).GetMethod(
                     nameof(SendNewPlayerValuesClientRpc_Postfix), BindingFlags.NonPublic | BindingFlags.Static)));
 
@@ -48,7 +50,16 @@ namespace dev.evdefen.ModpackFixes.Fixes
             return true;
         }
 
-        private static void SendNewPlayerValuesClientRpc_Postfix(PlayerControllerB __instance)
+        /// <summary>Keeps the radar targets' names, which the game's body overwrites by list index.</summary>
+        private static void SendNewPlayerValuesClientRpc_Prefix(PlayerControllerB __instance, out string[]? __state)
+        {
+            StartOfRound sor = StartOfRound.Instance;
+            __state = RpcExecStageHelper.IsExecuteStage(__instance) && sor != null && sor.mapScreen != null
+                ? sor.mapScreen.radarTargets.ConvertAll(t => t.name).ToArray()
+                : null;
+        }
+
+        private static void SendNewPlayerValuesClientRpc_Postfix(PlayerControllerB __instance, string[]? __state)
         {
             // The call that only sends the RPC changes nothing on this peer.
             if (!RpcExecStageHelper.IsExecuteStage(__instance))
@@ -56,7 +67,14 @@ namespace dev.evdefen.ModpackFixes.Fixes
                 return;
             }
 
-            SyncAllPlayerNamesAndRadar(StartOfRound.Instance, includeHostTransforms: true);
+            // Put back the names the index writes replaced; only named players' own targets change.
+            StartOfRound sor = StartOfRound.Instance;
+            for (int i = 0; __state != null && i < __state.Length && i < sor.mapScreen.radarTargets.Count; i++)
+            {
+                sor.mapScreen.radarTargets[i].name = __state[i];
+            }
+
+            SyncAllPlayerNamesAndRadar(sor, includeHostTransforms: true);
         }
 
         /// <summary>
