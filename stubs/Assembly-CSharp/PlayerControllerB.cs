@@ -1,6 +1,7 @@
 // Stand-in for the game's Assembly-CSharp: the player controller of one player slot.
 // Only the members the plugin uses; patched methods are NoInlining so a patch is never bypassed.
 using System.Runtime.CompilerServices;
+using Dissonance;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
@@ -15,6 +16,7 @@ namespace GameNetcodeStuff
         public string playerUsername = "Player";
         public TextMeshProUGUI usernameBillboardText;
         public Transform thisPlayerBody;
+        public VoicePlayerState voicePlayerState = new VoicePlayerState();
 
         public bool isPlayerControlled;
         public bool isPlayerDead;

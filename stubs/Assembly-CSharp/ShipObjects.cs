@@ -75,6 +75,11 @@ public class QuickMenuManager : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OpenQuickMenu()
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DisableInviteFriendsButton()
     {
     }

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's UnityEngine.Object, GameObject, Component, Transform, Behaviour and
 // MonoBehaviour (UnityEngine.CoreModule): a plain scene of live objects in this process, with Unity's
-// null semantics (a destroyed Object == null), hierarchy lookups, AddComponent calling Awake, and
-// coroutines that StandInLoop steps frame by frame.
+// null semantics (a destroyed Object == null), hierarchy lookups, AddComponent calling Awake, Destroy
+// calling OnDestroy, and coroutines that StandInLoop steps frame by frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -238,6 +238,12 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null) routine.Done = true;
+        }
+
+        internal override void OnDestroyed()
+        {
+            InvokeMessage("OnDestroy");
+            base.OnDestroyed();
         }
 
         internal void InvokeMessage(string methodName)

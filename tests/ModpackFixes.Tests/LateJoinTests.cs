@@ -100,6 +100,9 @@ namespace ModpackFixes.Tests
             Assert.Equal(0.2f, s.Menu.inviteFriendsTextAlpha.alpha);
             s.Menu.InviteFriendsButton();
             Assert.Equal(0, s.Gnm.inviteOverlaysOpened);
+            s.Menu.inviteFriendsTextAlpha.alpha = 1f;
+            s.Menu.OpenQuickMenu();
+            Assert.Equal(0.2f, s.Menu.inviteFriendsTextAlpha.alpha);
 
             s.Land();
             Call(s.Sor, "OnShipLandedMiscEvents");
@@ -115,6 +118,12 @@ namespace ModpackFixes.Tests
             s.Sor.shipHasLanded = false;
             s.Sor.SetShipReadyToLand();
             Assert.True(s.Gnm.lobbyJoinable);
+            Assert.Equal(1f, s.Menu.inviteFriendsTextAlpha.alpha);
+
+            // Leaving the game scene resets the session: the menu opens joinable again.
+            s.Sor.StartGame();
+            Object.Destroy(s.Sor.gameObject);
+            s.Menu.OpenQuickMenu();
             Assert.Equal(1f, s.Menu.inviteFriendsTextAlpha.alpha);
         }
 
@@ -180,6 +189,7 @@ namespace ModpackFixes.Tests
             // The joining client's own scene, before it has any of the round's state.
             StandInLoop.Reset();
             var c = new Scene(host: false, localClientId: 7);
+            c.Sor.localPlayerController = c.P[3];
             StandInTransport.Deliver(sent);
 
             Assert.Equal(new[] { "Host", "Gone" }, new[] { c.P[0].playerUsername, c.P[1].playerUsername });
@@ -196,6 +206,7 @@ namespace ModpackFixes.Tests
             Assert.Equal((LevelWeatherType)3, c.Rm.currentLevel.currentWeather);
             Assert.True(c.Rm.powerOn);
             Assert.Equal(0f, c.Tod.currentDayTime);
+            Assert.Equal((1f, 0f), (c.P[0].voicePlayerState.Volume, c.P[1].voicePlayerState.Volume));
 
             StandInLoop.Run(1f);
 
