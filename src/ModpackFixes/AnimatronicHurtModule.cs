@@ -240,6 +240,12 @@ namespace ModpackFixes
             /// </summary>
             private float _lastHurtTime = -99f;
             private Coroutine _flashRoutine;
+            /// <summary>
+            /// The running flash's material originals, kept here so a flash that is stopped early
+            /// can still be restored.
+            /// </summary>
+            private readonly List<(Material mat, bool hadOverlay, Color origOverlay, bool hadOverlayAmt, float origOverlayAmt, bool hadEmission, Color origEmission, bool hadKeyword)> _flashSnapshots =
+                new List<(Material, bool, Color, bool, float, bool, Color, bool)>();
             private Coroutine _flinchRoutine;
             private Vector3 _baseLocalPos;
             private Quaternion _baseLocalRot;
@@ -391,6 +397,9 @@ namespace ModpackFixes
                     if (_flashRoutine != null)
                     {
                         StopCoroutine(_flashRoutine);
+                        // A stopped flash never reaches its restore, so the originals are put back
+                        // before the new flash snapshots them.
+                        RestoreFlashMaterials();
                     }
 
                     _flashRoutine = StartCoroutine(FlashRoutine(flash));
@@ -499,8 +508,7 @@ namespace ModpackFixes
 
             private IEnumerator FlashRoutine(float duration)
             {
-                List<(Material mat, bool hadOverlay, Color origOverlay, bool hadOverlayAmt, float origOverlayAmt, bool hadEmission, Color origEmission, bool hadKeyword)> snapshots =
-                    new List<(Material, bool, Color, bool, float, bool, Color, bool)>();
+                List<(Material mat, bool hadOverlay, Color origOverlay, bool hadOverlayAmt, float origOverlayAmt, bool hadEmission, Color origEmission, bool hadKeyword)> snapshots = _flashSnapshots;
 
                 // Each material is snapshotted once. A second snapshot of a shared material would
                 // record the already-red overlay as its original and never restore it.
@@ -589,7 +597,13 @@ namespace ModpackFixes
                     yield return null;
                 }
 
-                foreach ((Material mat, bool hadOverlay, Color origOverlay, bool hadOverlayAmt, float origOverlayAmt, bool hadEmission, Color origEmission, bool keywordWasEnabled) in snapshots)
+                RestoreFlashMaterials();
+                _flashRoutine = null;
+            }
+
+            private void RestoreFlashMaterials()
+            {
+                foreach ((Material mat, bool hadOverlay, Color origOverlay, bool hadOverlayAmt, float origOverlayAmt, bool hadEmission, Color origEmission, bool keywordWasEnabled) in _flashSnapshots)
                 {
                     if (mat == null)
                     {
@@ -616,7 +630,7 @@ namespace ModpackFixes
                     }
                 }
 
-                _flashRoutine = null;
+                _flashSnapshots.Clear();
             }
 
             private IEnumerator FlinchRoutine(Vector3 hurtDirection, float intensity)
@@ -676,12 +690,13 @@ namespace ModpackFixes
             }
 
             /// <summary>
-            /// Any twitch pose left in place when the component is disabled is reset here, and the
-            /// routine handles are cleared.
+            /// Any twitch pose or flash color left in place when the component is disabled is reset
+            /// here, and the routine handles are cleared.
             /// </summary>
             private void OnDisable()
             {
                 RestoreVisualTransform();
+                RestoreFlashMaterials();
                 _flashRoutine = null;
                 _flinchRoutine = null;
             }
