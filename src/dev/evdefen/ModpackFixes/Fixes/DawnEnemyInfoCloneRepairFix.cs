@@ -105,13 +105,13 @@ namespace dev.evdefen.ModpackFixes.Fixes
 
             MethodInfo loadNewLevelPrefixMethod = typeof(DawnEnemyInfoCloneRepairFix).GetMethod(
                 nameof(RoundManagerLoadNewLevelPrefix), BindingFlags.NonPublic | BindingFlags.Static);
-            // Priority 800 is ahead of default-priority (400) prefixes, so DawnInfo is filled
+            // Priority.First is ahead of Priority.Normal, the default, so DawnInfo is filled
             // before most other prefixes on these methods run.
-            var loadNewLevelPrefix = new HarmonyMethod(loadNewLevelPrefixMethod) { priority = 800 };
+            var loadNewLevelPrefix = new HarmonyMethod(loadNewLevelPrefixMethod) { priority = Priority.First };
 
             MethodInfo beginEnemySpawningPrefixMethod = typeof(DawnEnemyInfoCloneRepairFix).GetMethod(
                 nameof(RoundManagerBeginEnemySpawningPrefix), BindingFlags.NonPublic | BindingFlags.Static);
-            var beginEnemySpawningPrefix = new HarmonyMethod(beginEnemySpawningPrefixMethod) { priority = 800 };
+            var beginEnemySpawningPrefix = new HarmonyMethod(beginEnemySpawningPrefixMethod) { priority = Priority.First };
 
             harmony.Patch(timeOfDayStart, postfix: postfix);
             harmony.Patch(roundManagerLoadNewLevel, prefix: loadNewLevelPrefix);

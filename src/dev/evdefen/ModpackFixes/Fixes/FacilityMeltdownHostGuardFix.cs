@@ -133,7 +133,7 @@ namespace dev.evdefen.ModpackFixes.Fixes
 
             var prefix = new HarmonyMethod(typeof(FacilityMeltdownHostGuardFix).GetMethod(
                 nameof(HandleEnemiesPrefix), BindingFlags.NonPublic | BindingFlags.Static))
-            { priority = 800 };
+            { priority = Priority.First };
 
             var finalizer = new HarmonyMethod(typeof(FacilityMeltdownHostGuardFix).GetMethod(
                 nameof(HandleEnemiesFinalizer), BindingFlags.NonPublic | BindingFlags.Static));

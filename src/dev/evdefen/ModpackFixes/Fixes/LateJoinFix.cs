@@ -301,12 +301,12 @@ internal sealed class LateJoinFix : IFixModule
                 postfix: Pfx("QuickMenu_OpenQuickMenu_Postfix"));
         }
 
-        // Priority 600 equals Harmony's Priority.High. This postfix therefore runs before
-        // postfixes at the default priority, and those see the overridden response.
+        // Priority.High runs this postfix before postfixes at the default priority, and those see
+        // the overridden response.
         harmony.Patch(
             original: typeof(GameNetworkManager).GetMethod("ConnectionApproval", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null,
                 new[] { typeof(NetworkManager.ConnectionApprovalRequest), typeof(NetworkManager.ConnectionApprovalResponse) }, null),
-            postfix: Pfx("ConnectionApproval_Postfix", priority: 600));
+            postfix: Pfx("ConnectionApproval_Postfix", priority: Priority.High));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
