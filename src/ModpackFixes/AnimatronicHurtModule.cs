@@ -494,7 +494,7 @@ namespace ModpackFixes
                     if (anim != null)
                     {
                         ParticleSystem sparks = _freddySparkParticlesField.GetValue(anim) as ParticleSystem;
-                        if (sparks != null && sparks != null)
+                        if (sparks != null)
                         {
                             sparks.Emit(14);
                             return;
@@ -508,8 +508,6 @@ namespace ModpackFixes
 
             private IEnumerator FlashRoutine(float duration)
             {
-                List<(Material mat, bool hadOverlay, Color origOverlay, bool hadOverlayAmt, float origOverlayAmt, bool hadEmission, Color origEmission, bool hadKeyword)> snapshots = _flashSnapshots;
-
                 // Each material is snapshotted once. A second snapshot of a shared material would
                 // record the already-red overlay as its original and never restore it.
                 HashSet<Material> processed = new HashSet<Material>();
@@ -556,7 +554,7 @@ namespace ModpackFixes
                             mat.EnableKeyword("_EMISSION");
                         }
 
-                        snapshots.Add((
+                        _flashSnapshots.Add((
                             mat,
                             hadOverlay,
                             origOverlay,
@@ -575,7 +573,7 @@ namespace ModpackFixes
                     // starts at bright red, and both fade back to their originals over the flash
                     // length.
                     float t = 1f - Mathf.Clamp01(elapsed / duration);
-                    foreach ((Material mat, bool hadOverlay, Color _, bool hadOverlayAmt, float origOverlayAmt, bool hadEmission, Color origEmission, bool _) in snapshots)
+                    foreach ((Material mat, bool hadOverlay, Color _, bool hadOverlayAmt, float origOverlayAmt, bool hadEmission, Color origEmission, bool _) in _flashSnapshots)
                     {
                         if (mat == null)
                         {

@@ -205,18 +205,17 @@ internal static class DefibroModule
         if (_enabled?.Value != true || __instance == null)
             return true;
 
-        var revive = __instance;
-        var state = revive.GetComponent<DefibroBatteryState>();
-        var battery = revive.GetComponent<ItemBattery>();
+        var state = __instance.GetComponent<DefibroBatteryState>();
+        var battery = __instance.GetComponent<ItemBattery>();
         if (state == null || battery == null)
             return true;
 
-        SyncStateFromBattery(revive, battery, state);
+        SyncStateFromBattery(__instance, battery, state);
 
         if (!state.IsDepleted)
             return true;
 
-        ClearTargetAndVisuals(revive);
+        ClearTargetAndVisuals(__instance);
         // Returning false skips the native Update, FixedUpdate, HeldChanged or EquipChanged, so a
         // depleted Defibro never picks up a target.
         return false;
@@ -320,12 +319,11 @@ internal static class DefibroModule
         if (__instance == null)
             return false;
 
-        var visualRef = BatteryVisualLogicField?.GetValue(__instance);
-        var visual = visualRef as BatteryVisualLogic;
+        var visual = BatteryVisualLogicField?.GetValue(__instance) as BatteryVisualLogic;
         // Returning false skips the native visual method when no BatteryVisualLogic is attached,
         // which is the case here because hasBatteryVisuals is false. The bar ints are still kept
         // in sync for Defibros.
-        if (visual == null || visual == (BatteryVisualLogic)null)
+        if (visual == null)
         {
             if (IsDefibroBattery(__instance))
                 SyncBatteryInts(__instance);

@@ -767,14 +767,7 @@ internal sealed class LateJoinFix : IFixModule
                 p.isPlayerDead = state.IsPlayerDead;
                 p.isPlayerControlled = state.IsPlayerControlled;
 
-                if (!__instance.ClientPlayerList.ContainsKey(state.ActualClientId))
-                {
-                    __instance.ClientPlayerList[state.ActualClientId] = i;
-                }
-                else
-                {
-                    __instance.ClientPlayerList[state.ActualClientId] = i;
-                }
+                __instance.ClientPlayerList[state.ActualClientId] = i;
 
                 if (p.gameObject != null)
                 {
@@ -930,8 +923,8 @@ internal sealed class LateJoinFix : IFixModule
                 isControlled: p.isPlayerControlled,
                 isDead: p.isPlayerDead,
                 disconnectedMidGame: p.disconnectedMidGame,
-                actualClientId: (ulong)p.actualClientId,
-                playerSteamId: (ulong)p.playerSteamId,
+                actualClientId: p.actualClientId,
+                playerSteamId: p.playerSteamId,
                 playerUsername: p.playerUsername ?? $"Player #{i}",
                 currentSuitId: p.currentSuitID,
                 isInsideFactory: p.isInsideFactory,
@@ -968,7 +961,7 @@ internal sealed class LateJoinFix : IFixModule
             BreakerBox breaker = UnityEngine.Object.FindObjectOfType<BreakerBox>();
             TimeOfDay tod = TimeOfDay.Instance;
 
-            snapshot.RandomMapSeed = (int)sor.randomMapSeed;
+            snapshot.RandomMapSeed = sor.randomMapSeed;
             snapshot.CurrentLevelId = sor.currentLevelID;
             // -1 is the same sentinel as the client's "no weather override" value.
             snapshot.CurrentWeather = currentLevel != null ? (int)currentLevel.currentWeather : -1;
@@ -1014,7 +1007,7 @@ internal sealed class LateJoinFix : IFixModule
                 int index = System.Array.IndexOf(siblings, trigger);
                 if (index >= 0)
                 {
-                    occList.Add(new LateJoinOccupiedTriggerState(netObj.NetworkObjectId, (int)index, (int)holderSlot));
+                    occList.Add(new LateJoinOccupiedTriggerState(netObj.NetworkObjectId, index, holderSlot));
                 }
             }
         }
