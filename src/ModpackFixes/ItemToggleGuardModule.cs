@@ -232,9 +232,9 @@ internal static class ItemToggleGuardModule
 
         var local = PhysGrabber.instance;
         var localHeld = GetLocalHeldObject(local);
-        var local_valid = local != null && local.grabbed && localHeld == pgo;
+        var localValid = local != null && local.grabbed && localHeld == pgo;
 
-        if (local_valid)
+        if (localValid)
             return true;
 
         // Clears the claim as well as refusing, so the Update prefix and later calls see the item

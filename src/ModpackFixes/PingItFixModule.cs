@@ -99,12 +99,12 @@ internal static class PingItFixModule
             foreach (var proxyMethodName in new[] { "AttachValuableBoundsProxy", "AttachBoundsProxy" })
             {
                 // Each name that exists gets the same prefix; a missing one is skipped.
-                var proxyParent = AccessTools.Method(pingItType, proxyMethodName, new[] { typeof(PhysGrabObject) });
-                if (proxyParent == null)
+                var attachMethod = AccessTools.Method(pingItType, proxyMethodName, new[] { typeof(PhysGrabObject) });
+                if (attachMethod == null)
                     continue;
 
                 harmony.Patch(
-                    proxyParent,
+                    attachMethod,
                     prefix: new HarmonyMethod(AccessTools.Method(
                         typeof(PingItFixModule),
                         nameof(AttachBoundsProxyPrefix))));

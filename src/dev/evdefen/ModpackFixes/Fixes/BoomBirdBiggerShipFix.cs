@@ -198,10 +198,10 @@ internal sealed class BoomBirdBiggerShipFix : IFixModule
 
         // Patch StartOfRound round-reset hooks so the round-scoped anchor and
         // per-bird statics are cleared between rounds.
-        var startMethodRoundReset = typeof(StartOfRound).GetMethod(
+        var startGameMethod = typeof(StartOfRound).GetMethod(
             "StartGame",
             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        harmony.Patch(startMethodRoundReset, prefix: GetPatchMethod(nameof(RoundLifecycle_Reset)));
+        harmony.Patch(startGameMethod, prefix: GetPatchMethod(nameof(RoundLifecycle_Reset)));
         harmony.Patch(typeof(StartOfRound).GetMethod(
             "EndOfGame", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic), postfix: GetPatchMethod(nameof(RoundLifecycle_Reset)));
         harmony.Patch(typeof(StartOfRound).GetMethod(
@@ -446,14 +446,14 @@ internal sealed class BoomBirdBiggerShipFix : IFixModule
 
         // Seed the follower scatter from the network object id when available,
         // falling back to the instance id.
-        var networkIdSeed = bird.NetworkObject != null
+        var birdSeed = bird.NetworkObject != null
             ? (int)(bird.NetworkObject.NetworkObjectId & 0x7fffffff)
             : Math.Abs(instanceKey);
         // The 0x7fffffff mask clears the sign bit so the 64-bit network id becomes a non-negative
         // int, e.g. 0x1_0000_0005 gives 5.
         birdTarget = BoomBirdLogic.SelectFollowerPerchTarget(
             _roundPerchAnchor.Value,
-            networkIdSeed,
+            birdSeed,
             shipBounds,
             innerBounds,
             SampleNavMeshPoint,

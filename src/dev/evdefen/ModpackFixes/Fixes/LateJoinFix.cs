@@ -81,10 +81,10 @@ internal sealed class LateJoinFix : IFixModule
         // This is read before inShipPhase is set to false below. Computed afterwards, the second
         // clause would hold whenever any dungeon generator exists, and generation would be skipped
         // on the first snapshot too.
-        bool isNewLevel = (_generatedMidRoundLevel.Active &&
-                          _generatedMidRoundLevel.LevelID == snapshot.CurrentLevelId &&
-                          _generatedMidRoundLevel.Seed == snapshot.RandomMapSeed) ||
-                         (!sor.inShipPhase && rm.dungeonGenerator != null);
+        bool levelAlreadyGenerated = (_generatedMidRoundLevel.Active &&
+                                     _generatedMidRoundLevel.LevelID == snapshot.CurrentLevelId &&
+                                     _generatedMidRoundLevel.Seed == snapshot.RandomMapSeed) ||
+                                    (!sor.inShipPhase && rm.dungeonGenerator != null);
 
         // Active state transition preparation
         sor.inShipPhase = false;
@@ -108,7 +108,7 @@ internal sealed class LateJoinFix : IFixModule
         HideSpacePlanets();
 
         // If this level and seed were already generated (or a dungeon exists), skip regeneration
-        if (isNewLevel) return;
+        if (levelAlreadyGenerated) return;
 
         // The level and seed are recorded before generation starts, so a repeated snapshot with
         // the same level and seed is caught by the check above. The pending override is what
@@ -277,19 +277,19 @@ internal sealed class LateJoinFix : IFixModule
 
         harmony.Patch(
             original: typeof(GameNetworkManager).GetMethod(nameof(GameNetworkManager.LeaveLobbyAtGameStart), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("LeaveLobbyAtGameStart_Prefix"));
+            prefix: GetPatchMethod("LeaveLobbyAtGameStart_Prefix"));
 
         harmony.Patch(
             original: typeof(QuickMenuManager).GetMethod(nameof(QuickMenuManager.DisableInviteFriendsButton), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("DisableInviteFriendsButton_Prefix"));
+            prefix: GetPatchMethod("DisableInviteFriendsButton_Prefix"));
 
         harmony.Patch(
             original: typeof(QuickMenuManager).GetMethod(nameof(QuickMenuManager.InviteFriendsButton), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("InviteFriendsButton_Prefix"));
+            prefix: GetPatchMethod("InviteFriendsButton_Prefix"));
 
         harmony.Patch(
             original: typeof(QuickMenuManager).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            postfix: Pfx("QuickMenu_Start_Postfix"));
+            postfix: GetPatchMethod("QuickMenu_Start_Postfix"));
 
         // OpenQuickMenu is not required. If it is absent, only the alpha refresh on menu open is
         // lost.
@@ -298,7 +298,7 @@ internal sealed class LateJoinFix : IFixModule
         {
             harmony.Patch(
                 original: openQuickMenu,
-                postfix: Pfx("QuickMenu_OpenQuickMenu_Postfix"));
+                postfix: GetPatchMethod("QuickMenu_OpenQuickMenu_Postfix"));
         }
 
         // Priority.High runs this postfix before postfixes at the default priority, and those see
@@ -306,70 +306,70 @@ internal sealed class LateJoinFix : IFixModule
         harmony.Patch(
             original: typeof(GameNetworkManager).GetMethod("ConnectionApproval", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null,
                 new[] { typeof(NetworkManager.ConnectionApprovalRequest), typeof(NetworkManager.ConnectionApprovalResponse) }, null),
-            postfix: Pfx("ConnectionApproval_Postfix", priority: Priority.High));
+            postfix: GetPatchMethod("ConnectionApproval_Postfix", priority: Priority.High));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            postfix: Pfx("StartOfRound_Start_Postfix"));
+            postfix: GetPatchMethod("StartOfRound_Start_Postfix"));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod("OnDestroy", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("StartOfRound_OnDestroy_Prefix"));
+            prefix: GetPatchMethod("StartOfRound_OnDestroy_Prefix"));
 
         harmony.Patch(
             original: typeof(GameNetworkManager).GetMethod(nameof(GameNetworkManager.SetInstanceValuesBackToDefault), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("SetInstanceValuesBackToDefault_Prefix"));
+            prefix: GetPatchMethod("SetInstanceValuesBackToDefault_Prefix"));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod(nameof(StartOfRound.StartGame), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("StartOfRound_StartGame_Prefix"));
+            prefix: GetPatchMethod("StartOfRound_StartGame_Prefix"));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod("OnShipLandedMiscEvents", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            postfix: Pfx("StartOfRound_OnShipLandedMiscEvents_Postfix"));
+            postfix: GetPatchMethod("StartOfRound_OnShipLandedMiscEvents_Postfix"));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod(nameof(StartOfRound.ShipLeave), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("StartOfRound_ShipLeave_Prefix"));
+            prefix: GetPatchMethod("StartOfRound_ShipLeave_Prefix"));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod(nameof(StartOfRound.SetShipReadyToLand), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            postfix: Pfx("StartOfRound_SetShipReadyToLand_Postfix"));
+            postfix: GetPatchMethod("StartOfRound_SetShipReadyToLand_Postfix"));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod("EndOfGameClientRpc", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("EndOfGameClientRpc_Prefix"),
-            postfix: Pfx("EndOfGameClientRpc_Postfix"));
+            prefix: GetPatchMethod("EndOfGameClientRpc_Prefix"),
+            postfix: GetPatchMethod("EndOfGameClientRpc_Postfix"));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod("OnPlayerConnectedClientRpc", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("OnPlayerConnectedClientRpc_Prefix"),
-            postfix: Pfx("OnPlayerConnectedClientRpc_Postfix"));
+            prefix: GetPatchMethod("OnPlayerConnectedClientRpc_Prefix"),
+            postfix: GetPatchMethod("OnPlayerConnectedClientRpc_Postfix"));
 
         harmony.Patch(
             original: typeof(StartOfRound).GetMethod("OnPlayerDC", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null,
                 new[] { typeof(int), typeof(ulong) }, null),
-            prefix: Pfx("OnPlayerDC_Prefix"),
-            postfix: Pfx("OnPlayerDC_Postfix"));
+            prefix: GetPatchMethod("OnPlayerDC_Prefix"),
+            postfix: GetPatchMethod("OnPlayerDC_Postfix"));
 
         harmony.Patch(
             original: typeof(PlayerControllerB).GetMethod("ConnectClientToPlayerObject", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            postfix: Pfx("ConnectClientToPlayerObject_Postfix"));
+            postfix: GetPatchMethod("ConnectClientToPlayerObject_Postfix"));
 
         // Patch SendNewPlayerValuesServerRpc so the snapshot is broadcast once the new player's values arrive
         harmony.Patch(
             original: typeof(PlayerControllerB).GetMethod("SendNewPlayerValuesServerRpc", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null,
                 new[] { typeof(ulong) }, null),
-            prefix: Pfx("SendNewPlayerValuesServerRpc_Prefix"),
-            postfix: Pfx("SendNewPlayerValuesServerRpc_Postfix"));
+            prefix: GetPatchMethod("SendNewPlayerValuesServerRpc_Prefix"),
+            postfix: GetPatchMethod("SendNewPlayerValuesServerRpc_Postfix"));
 
         harmony.Patch(
             original: typeof(RoundManager).GetMethod(nameof(RoundManager.GenerateNewLevelClientRpc), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("GenerateNewLevelClientRpc_Prefix"));
+            prefix: GetPatchMethod("GenerateNewLevelClientRpc_Prefix"));
 
         harmony.Patch(
             original: typeof(RoundManager).GetMethod(nameof(RoundManager.SetToCurrentLevelWeather), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
-            prefix: Pfx("SetToCurrentLevelWeather_Prefix"));
+            prefix: GetPatchMethod("SetToCurrentLevelWeather_Prefix"));
 
         statusMessage = $"Patched lobby/approval/connect/disconnect/mid-round sync hooks (AllowJoiningWhileLanded={_allowJoiningWhileLanded()}).";
         return true;
@@ -379,7 +379,7 @@ internal sealed class LateJoinFix : IFixModule
     /// The name must match a private static method of this class. A priority of -1 or below keeps
     /// HarmonyMethod's default.
     /// </summary>
-    internal static HarmonyMethod Pfx(string name, int priority = -1)
+    internal static HarmonyMethod GetPatchMethod(string name, int priority = -1)
     {
         var method = new HarmonyMethod(typeof(LateJoinFix).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static));
         if (priority >= 0)
@@ -1431,18 +1431,18 @@ internal sealed class LateJoinFix : IFixModule
         }
 
         // Post-disconnect slot identity sanitization
-        string deadUsername = $"Player #{__state.SlotIndex}";
+        string vacantSlotUsername = $"Player #{__state.SlotIndex}";
         // Dead slots keep their Steam ID and name. A living slot is renamed, so slot 3 becomes
         // "Player #3" on the billboard and the map.
         if (!p.isPlayerDead)
         {
             p.playerSteamId = 0; // Clear the Steam ID of the vacated slot
-            p.playerUsername = deadUsername;
-            if (p.usernameBillboardText != null) p.usernameBillboardText.text = deadUsername;
+            p.playerUsername = vacantSlotUsername;
+            if (p.usernameBillboardText != null) p.usernameBillboardText.text = vacantSlotUsername;
 
             if (__instance.mapScreen != null && p.transform != null)
             {
-                __instance.mapScreen.ChangeNameOfTargetTransform(p.transform, deadUsername);
+                __instance.mapScreen.ChangeNameOfTargetTransform(p.transform, vacantSlotUsername);
             }
         }
 
