@@ -47,7 +47,7 @@ namespace dev.evdefen.ModpackFixes.Fixes;
 /// </remarks>
 internal sealed class BoomBirdBiggerShipFix : IFixModule
 {
-    /// <summary>Per-fix config key under <c>General.Toggles</c>.</summary>
+    /// <summary>Per-fix config key under <c>[Fixes]</c>.</summary>
     public const string ModuleConfigKey = "EnableBoomBirdBiggerShipFix";
 
     /// <summary>Public Thunderstore GUID of Biodiversity.</summary>

@@ -141,7 +141,7 @@ namespace dev.evdefen.ModpackFixes.Fixes
         /// <summary>Index of the InteractTrigger among components of same type on the parent GO.</summary>
         public int TriggerComponentIndex { get; }
 
-        /// <summary>Player slot of holder (holderPlayerId+1), or -1 if someone else held it when snapshot was taken.</summary>
+        /// <summary>Index of the holder's slot within StartOfRound.allPlayerScripts.</summary>
         public int HolderSlotIndex { get; }
     }
 

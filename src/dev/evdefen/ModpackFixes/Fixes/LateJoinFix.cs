@@ -822,7 +822,7 @@ internal sealed class LateJoinFix : IFixModule
         RefreshLobbyJoinability();
     }
 
-    // ── Player Suit Sync (One-Shot, Connect-Completion Version) ──
+    // ── Player Suit Sync (One-Shot, on Connect Completion) ──
 
     private static void SendNewPlayerValuesServerRpc_Prefix(
         PlayerControllerB __instance,
