@@ -257,7 +257,7 @@ namespace dev.evdefen.ModpackFixes.Fixes
             EnemyType[] found = Resources.FindObjectsOfTypeAll<EnemyType>();
             if (found == null || found.Length == 0)
             {
-                return System.Array.Empty<EnemyTypeCandidate>();
+                return Array.Empty<EnemyTypeCandidate>();
             }
 
             var list = new List<EnemyTypeCandidate>(found.Length);

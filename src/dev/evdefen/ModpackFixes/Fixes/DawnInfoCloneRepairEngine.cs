@@ -344,8 +344,8 @@ namespace dev.evdefen.ModpackFixes.Fixes
         /// only while the clone itself is referenced; once clones are destroyed
         /// the weak table drops the corresponding entries on the next GC.
         /// </summary>
-        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, RepairedLogMarker> _loggedRepairs
-            = new System.Runtime.CompilerServices.ConditionalWeakTable<object, RepairedLogMarker>();
+        private readonly ConditionalWeakTable<object, RepairedLogMarker> _loggedRepairs
+            = new ConditionalWeakTable<object, RepairedLogMarker>();
 
         /// <summary>
         /// Empty sentinel for <see cref="ConditionalWeakTable{TKey, TValue}"/>.
@@ -357,10 +357,10 @@ namespace dev.evdefen.ModpackFixes.Fixes
         }
 
         /// <summary>
-        /// Local <see cref="System.Collections.Generic.IEqualityComparer{T}"/> that
+        /// Local <see cref="IEqualityComparer{T}"/> that
         /// compares objects by identity.
         /// </summary>
-        private sealed class ReferenceEqualityComparerInstance : System.Collections.Generic.IEqualityComparer<object>
+        private sealed class ReferenceEqualityComparerInstance : IEqualityComparer<object>
         {
             public static readonly ReferenceEqualityComparerInstance Instance = new ReferenceEqualityComparerInstance();
 

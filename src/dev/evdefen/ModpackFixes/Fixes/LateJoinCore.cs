@@ -247,7 +247,7 @@ namespace dev.evdefen.ModpackFixes.Fixes
             byte[]? payload = null,
             int?    hostGameVersionNum = null,
             bool    disableSteam = true,
-            System.Collections.Generic.ICollection<ulong>? kickedSteamIds = null)
+            ICollection<ulong>? kickedSteamIds = null)
         {
             // A request from the local client, the host itself, is never overridden.
             bool isClientHost       = requestClientId == localClientId;

@@ -59,7 +59,7 @@ internal sealed class LateJoinFix : IFixModule
     /// handle is cleared at the end, so ScheduleVoiceChatRefresh does not stop a finished
     /// coroutine.
     /// </summary>
-    private static System.Collections.IEnumerator DelayedVoiceChatRefreshCoroutine(StartOfRound sor)
+    private static IEnumerator DelayedVoiceChatRefreshCoroutine(StartOfRound sor)
     {
         yield return new WaitForSeconds(0.5f);
         if (sor != null) RefreshVoiceChatNow(sor);
@@ -133,7 +133,7 @@ internal sealed class LateJoinFix : IFixModule
         sor.randomMapSeed = snapshot.RandomMapSeed;
 
         // A null destroyed-mold list is sent as an empty array.
-        int[] destroyedMold = snapshot.DestroyedMold ?? System.Array.Empty<int>();
+        int[] destroyedMold = snapshot.DestroyedMold ?? Array.Empty<int>();
         _logger?.LogInfo($"[LateJoinFix] Generating mid-round level on late-joining client (levelId={snapshot.CurrentLevelId}, seed={snapshot.RandomMapSeed}, weather={_pendingWeatherOverride}).");
 
         // Invoke the level generation client RPC locally
@@ -176,7 +176,7 @@ internal sealed class LateJoinFix : IFixModule
 
     private readonly Func<bool> _instanceAllowJoiningWhileLanded;
 
-    public IReadOnlyList<string> RequiredPluginGuids { get; } = System.Array.Empty<string>();
+    public IReadOnlyList<string> RequiredPluginGuids { get; } = Array.Empty<string>();
 
     /// <summary>
     /// A null policy means joining while landed is always allowed.
@@ -463,7 +463,7 @@ internal sealed class LateJoinFix : IFixModule
                 {
                     GameNetworkManager.Instance.SetLobbyJoinable(joinable);
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     _logger?.LogDebug($"[LateJoinFix] SetLobbyJoinable({joinable}) skipped: {ex.Message}");
                 }
@@ -902,7 +902,7 @@ internal sealed class LateJoinFix : IFixModule
     private static LateJoinSyncSnapshot BuildAuthoritativeSnapshot(StartOfRound sor)
     {
         // A missing player array gives a snapshot with zero slots.
-        PlayerControllerB[] players = sor.allPlayerScripts ?? System.Array.Empty<PlayerControllerB>();
+        PlayerControllerB[] players = sor.allPlayerScripts ?? Array.Empty<PlayerControllerB>();
         LateJoinPlayerSlotState[] slots = new LateJoinPlayerSlotState[players.Length];
         int livingCount = 0;
 
@@ -968,7 +968,7 @@ internal sealed class LateJoinFix : IFixModule
             snapshot.MoldSpreadIterations = currentLevel != null ? currentLevel.moldSpreadIterations : (mold != null ? mold.iterationsThisDay : 0);
             snapshot.MoldStartPosition = currentLevel != null ? currentLevel.moldStartPosition : -1;
 
-            int[] destroyed = System.Array.Empty<int>();
+            int[] destroyed = Array.Empty<int>();
             // Mold states are indexed by level ID, so an out-of-range ID sends no destroyed mold.
             if (mold != null && mold.planetMoldStates != null && sor.currentLevelID >= 0 && sor.currentLevelID < mold.planetMoldStates.Length)
             {
@@ -984,7 +984,7 @@ internal sealed class LateJoinFix : IFixModule
         }
 
         // Occupied InteractTriggers scan
-        var occList = new System.Collections.Generic.List<LateJoinOccupiedTriggerState>();
+        var occList = new List<LateJoinOccupiedTriggerState>();
         InteractTrigger[] allTriggers = UnityEngine.Object.FindObjectsOfType<InteractTrigger>();
         foreach (InteractTrigger trigger in allTriggers)
         {
@@ -1004,7 +1004,7 @@ internal sealed class LateJoinFix : IFixModule
                 // the index only matches when both sides have the same child hierarchy under that
                 // NetworkObject.
                 var siblings = netObj.GetComponentsInChildren<InteractTrigger>(true);
-                int index = System.Array.IndexOf(siblings, trigger);
+                int index = Array.IndexOf(siblings, trigger);
                 if (index >= 0)
                 {
                     occList.Add(new LateJoinOccupiedTriggerState(netObj.NetworkObjectId, index, holderSlot));
@@ -1122,7 +1122,7 @@ internal sealed class LateJoinFix : IFixModule
                 ApplyPlayerAndTriggerStateFromSnapshot(sor, snapshot, allowMidRoundLevelGen: true);
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _logger?.LogWarning($"[LateJoinFix] Failed processing latejoin_sync message: {ex}");
         }
@@ -1220,7 +1220,7 @@ internal sealed class LateJoinFix : IFixModule
                     {
                         UnlockableSuit.SwitchSuitForPlayer(p, state.CurrentSuitId, false);
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
                         _logger?.LogDebug($"[LateJoinFix] SwitchSuitForPlayer(slot={i}, suit={state.CurrentSuitId}) skipped: {ex.Message}");
                     }
@@ -1325,7 +1325,7 @@ internal sealed class LateJoinFix : IFixModule
                 }
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _logger?.LogDebug("[LateJoinFix] Voice refresh skipped: " + ex.Message);
         }
@@ -1515,7 +1515,7 @@ internal sealed class LateJoinFix : IFixModule
             // Power is switched only after the dungeon and breaker wait, since the switch acts on
             // the generated level.
             try { rm.SwitchPower(snapshot.IsPowerOn); }
-            catch (System.Exception ex) { _logger?.LogDebug($"[LateJoinFix] SwitchPower({snapshot.IsPowerOn}) skipped: {ex.Message}"); }
+            catch (Exception ex) { _logger?.LogDebug($"[LateJoinFix] SwitchPower({snapshot.IsPowerOn}) skipped: {ex.Message}"); }
         }
 
         TimeOfDay tod = TimeOfDay.Instance;
